@@ -37,7 +37,7 @@ if [ "${1:-}" != --linux-only ]; then
   bash "$run" stop
   check "wine --hwid" 0 "OS              windows;HWID" tool --hwid
   check "no license.json" 0 "license check skipped;Player team;Done." bash -c "rm '$out/license.json'; bash '$run'"
-  port=$(free_port); python3 "$root/stubs/license_server.py" "$port" s3 & servers+=($!)
+  port=$(free_port); python3 "$root/stubs/license_server.py" "$port" s3 > /dev/null 2>&1 & servers+=($!)
   license true "" false ""
   check "license unconfigured" 1 "enabled but not configured" tool
   license true "http://127.0.0.1:$port/" false ""
@@ -76,8 +76,7 @@ if [ "${1:-}" != --linux-only ]; then
     wait $tool_pid; local rc=$?
     cat "$tmp/lock"; grep -q -- '-> 100' "$root/out/game.log" && echo "game put it back"; return $rc
   }
-  check "--lock, Ctrl+C" 0 "game put it back;Lock stopped after" lock INT
-  grep -q "Lock stopped after [0-9][0-9]* application" "$tmp/out" && ! grep -q "after 1 application" "$tmp/out" || { fail=$((fail + 1)); echo "FAIL: one application only"; }
+  check "--lock, Ctrl+C" 0 "game put it back;Lock stopped after;!after 1 application" lock INT
   check "--lock, game exits" 0 "is no longer running;Lock stopped after" lock TERM
   bash "$run" stop
   check "no game running" 1 "StandInGame.exe is not running.;Start the game" wine "$out/ShieldwallReflect.exe" --set 5

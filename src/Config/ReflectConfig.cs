@@ -40,11 +40,8 @@ public sealed class ReflectConfig
         {
             var root = doc.RootElement;
             if (root.ValueKind != JsonValueKind.Object) throw new ConfigException("Config file must hold a JSON object.");
-            JsonElement Get(string key, JsonValueKind kind, bool required = true)
-            {
-                if (!root.TryGetProperty(key, out var v)) return required ? throw new ConfigException($"Missing key '{key}'.") : default;
-                return v.ValueKind == kind ? v : throw new ConfigException($"Key '{key}' must be a {kind.ToString().ToLowerInvariant()}.");
-            }
+            JsonElement Get(string key, JsonValueKind kind) => !root.TryGetProperty(key, out var v) ? throw new ConfigException($"Missing key '{key}'.")
+                : v.ValueKind == kind ? v : throw new ConfigException($"Key '{key}' must be a {kind.ToString().ToLowerInvariant()}.");
             string Text(string key) => Get(key, JsonValueKind.String).GetString()!;
             int Int(string key) => Get(key, JsonValueKind.Number).TryGetInt32(out var n) ? n : throw new ConfigException($"Key '{key}' must be a 32-bit integer.");
             long Offset(string key)
@@ -57,7 +54,7 @@ public sealed class ReflectConfig
             var config = new ReflectConfig
             {
                 ProcessName = Text("processName"),
-                ExpectedGameVersion = Get("expectedGameVersion", JsonValueKind.String, required: false).ValueKind == JsonValueKind.String ? Text("expectedGameVersion") : "",
+                ExpectedGameVersion = root.TryGetProperty("expectedGameVersion", out _) ? Text("expectedGameVersion") : "",
                 GObjectsOffset = Offset("gObjectsOffset"),
                 GNamesOffset = Offset("gNamesOffset"),
                 TeamClass = Text("teamClass"),

@@ -97,7 +97,6 @@ public sealed class ReflectSession : IDisposable
         return objects;
     }
 
-    /// <summary>The UClass named config.TeamClass, or 0 when none is loaded.</summary>
     public nint FindTeamClass(List<(ObjectEntry Entry, UObjectHeader Header)> objects) => objects
         .FirstOrDefault(o => NameOf(o.Header) == _config.TeamClass && o.Header.ClassAddress != 0 && NameOf(Header(o.Header.ClassAddress)).EndsWith("Class")).Entry.Address;
 
@@ -153,7 +152,6 @@ public sealed class ReflectSession : IDisposable
 
     public WriteOutcome SetValue(ScanResult scan, int value) => Write(scan, value, retryable: false);
 
-    /// <summary>The lock loop's write: a read-back that differs (the game reset it) is retryable.</summary>
     public WriteOutcome ReapplyValue(ScanResult scan, int value) => Write(scan, value, retryable: true);
 
     private WriteOutcome Write(ScanResult scan, int value, bool retryable)
