@@ -25,6 +25,7 @@ license() { printf '{ "enabled": %s, "apiUrl": "%s", "signingSecret": "s3", "all
 tool() { bash "$run" "$@"; }
 game_log() { sleep 1; grep -qF -- "$1" "$root/out/game.log" && echo "game: $1"; }
 
+trap cleanup EXIT
 dotnet build "$root/src" -c Release -o "$tmp/linux" > /dev/null || exit 1
 linux() { dotnet "$tmp/linux/ShieldwallReflect.dll" "$@"; }
 check "linux --help" 0 "Usage: ShieldwallReflect.exe" linux --help
@@ -33,7 +34,6 @@ check "linux bad argument" 2 "Unknown argument: --nope;--help" linux --nope
 check "linux no option" 1 "only runs on Windows" linux
 
 if [ "${1:-}" != --linux-only ]; then
-  trap cleanup EXIT
   bash "$run" stop
   check "wine --hwid" 0 "OS              windows;HWID" tool --hwid
   check "no license.json" 0 "license check skipped;Player team;Done." bash -c "rm '$out/license.json'; bash '$run'"
