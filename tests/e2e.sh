@@ -36,7 +36,8 @@ check "linux no option" 1 "only runs on Windows" linux
 if [ "${1:-}" != --linux-only ]; then
   bash "$run" stop
   check "wine --hwid" 0 "OS              windows;HWID" tool --hwid
-  check "no license.json" 0 "license check skipped;Player team;Done." bash -c "rm '$out/license.json'; bash '$run'"
+  rm "$out/license.json"
+  check "no license.json" 0 "license check skipped;Player team;Done." tool
   port=$(free_port); python3 "$root/stubs/license_server.py" "$port" s3 > /dev/null 2>&1 & servers+=($!)
   license true "" false ""
   check "license unconfigured" 1 "enabled but not configured" tool

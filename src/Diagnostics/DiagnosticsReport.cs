@@ -47,7 +47,7 @@ public sealed class DiagnosticsReport(ReflectSession session, ReflectConfig conf
         Ui.Section("Verdict");
         try
         {
-            var scan = session.Scan();
+            var scan = session.Scan(objects);
             Ui.Success($"Player team: {scan.PlayerReadout.Name}, {config.ValueProperty} = {scan.PlayerReadout.CurrentValue}.");
         }
         catch (ReflectException ex)

@@ -31,9 +31,9 @@ public static class WaveLicense
 
     public static string ResolveKeyOrEmpty(string? cliKey)
     {
-        var fromFile = File.Exists(KeyFile) ? File.ReadAllText(KeyFile) : null;
-        var key = new[] { cliKey, Environment.GetEnvironmentVariable("WAVELICENSE_KEY"), fromFile }.FirstOrDefault(k => !string.IsNullOrWhiteSpace(k));
-        return key is null ? "" : NormalizeKey(key);
+        var key = new[] { cliKey, Environment.GetEnvironmentVariable("WAVELICENSE_KEY") }.FirstOrDefault(k => !string.IsNullOrWhiteSpace(k))
+            ?? (File.Exists(KeyFile) ? File.ReadAllText(KeyFile) : null);
+        return string.IsNullOrWhiteSpace(key) ? "" : NormalizeKey(key);
     }
 
     public static void SaveKey(string key) => File.WriteAllText(KeyFile, key);

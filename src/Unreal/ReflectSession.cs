@@ -85,8 +85,8 @@ public sealed class ReflectSession : IDisposable
 
     public ObjectEntry Entry(int index)
     {
-        var item = Memory.Ptr(Memory.Ptr(GObjects + ObjObjects) + 8 * (index / ChunkItems)) + ItemSize * (index % ChunkItems);
-        return new ObjectEntry(index, Memory.Ptr(item), Memory.Read<int>(item + ItemFlags));
+        var item = Memory.Read(Memory.Ptr(Memory.Ptr(GObjects + ObjObjects) + 8 * (index / ChunkItems)) + ItemSize * (index % ChunkItems), ItemSize);
+        return new ObjectEntry(index, (nint)BitConverter.ToInt64(item, 0), BitConverter.ToInt32(item, ItemFlags));
     }
 
     public List<(ObjectEntry Entry, UObjectHeader Header)> Objects()
@@ -123,9 +123,10 @@ public sealed class ReflectSession : IDisposable
         _ => property.TypeName,
     };
 
-    public ScanResult Scan()
+    public ScanResult Scan() => Scan(Objects());
+
+    public ScanResult Scan(List<(ObjectEntry Entry, UObjectHeader Header)> objects)
     {
-        var objects = Objects();
         var teamClass = FindTeamClass(objects);
         if (teamClass == 0)
             throw new ReflectException($"Team class '{_config.TeamClass}' was not found.", "Load a battle, then re-scan; if it persists, check teamClass in the config file.");
