@@ -83,17 +83,21 @@ public sealed class ReflectSession : IDisposable
             BitConverter.ToInt32(b, ObjectName), BitConverter.ToInt32(b, ObjectName + 4), (nint)BitConverter.ToInt64(b, ObjectOuter));
     }
 
-    public ObjectEntry Entry(int index)
-    {
-        var item = Memory.Read(Memory.Ptr(Memory.Ptr(GObjects + ObjObjects) + 8 * (index / ChunkItems)) + ItemSize * (index % ChunkItems), ItemSize);
-        return new ObjectEntry(index, (nint)BitConverter.ToInt64(item, 0), BitConverter.ToInt32(item, ItemFlags));
-    }
+    public ObjectEntry Entry(int index) =>
+        Item(index, Memory.Read(Memory.Ptr(Memory.Ptr(GObjects + ObjObjects) + 8 * (index / ChunkItems)) + ItemSize * (index % ChunkItems), ItemSize), 0);
+
+    private static ObjectEntry Item(int index, byte[] items, int at) => new(index, (nint)BitConverter.ToInt64(items, at), BitConverter.ToInt32(items, at + ItemFlags));
 
     public List<(ObjectEntry Entry, UObjectHeader Header)> Objects()
     {
         var objects = new List<(ObjectEntry, UObjectHeader)>();
-        for (int i = 0, count = ObjectCount; i < count; i++)
-            if (Entry(i) is { Address: not 0 } entry) objects.Add((entry, Header(entry.Address)));
+        var chunks = Memory.Ptr(GObjects + ObjObjects);
+        for (int first = 0, count = ObjectCount; first < count; first += ChunkItems)
+        {
+            var items = Memory.Read(Memory.Ptr(chunks + 8 * (first / ChunkItems)), ItemSize * Math.Min(ChunkItems, count - first));
+            for (var at = 0; at < items.Length; at += ItemSize)
+                if (Item(first + at / ItemSize, items, at) is { Address: not 0 } entry) objects.Add((entry, Header(entry.Address)));
+        }
         return objects;
     }
 
